@@ -253,6 +253,9 @@ namespace GalriTor.PowUpload
 			}
 			catch
 			{}
+			// Mono's HttpRequest reads the body from its input_stream field, and its multipart
+			// parser needs a MemoryStream whose buffer is publicly visible.
+			try { t.GetField("input_stream", bd).SetValue(app.Request, new System.IO.MemoryStream(contentBody, 0, contentLength, false, true)); } catch {}
 		}
     }
 }

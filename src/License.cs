@@ -172,7 +172,7 @@ namespace GalriTor.PowUpload
 			{
 				// Any configuration failure leaves the serial unset instead of throwing to the
 				// caller.
-				License._Serial = Common.GetConfigValue("settings", "serialKey", true);
+				License._Serial = (string)Common.GetConfigValue("settings", "serialKey", true, null);
 			}
 			catch
 			{

@@ -15,21 +15,21 @@ namespace GalriTor.PowUpload
 		/// </summary>
 		private void InitUpload()
 		{
-			if (UploadModule.Uploads == null)
+			if (UploadModule.colProcessProgress == null)
 			{
 				throw new PowUploadException(@"PowUpload module not found! You may be forgot to add the <httpModules> section in the Web.config file.", true);
 			}
 
-			if (this._id != null && this._id != "" && UploadModule.Uploads[this._id] != null)
+			if (this._id != null && this._id != "" && UploadModule.colProcessProgress[this._id] != null)
 			{
-				_lastError = ((ProcessUpload)UploadModule.Uploads[this._id])._lastError;
+				_lastError = ((ProcessProgress)UploadModule.colProcessProgress[this._id])._lastError;
 				// The trial check runs only once an entry is found, after the last error has been
 				// copied.
 				if(!License.Registered && License.TrialEnd())
 				{ 
 					throw new PowUploadException(@"Trial period is over! Please contact with GalriTor to purchase PowUpload.", true);
 				}
-				this._Files = ((ProcessUpload)UploadModule.Uploads[this._id])._Files;
+				this._Files = ((ProcessProgress)UploadModule.colProcessProgress[this._id])._Files;
 				return;
 			}
 
@@ -104,16 +104,16 @@ namespace GalriTor.PowUpload
 			catch(Exception)
 			{
 			}
-			if (this._id != null && this._id != "" && UploadModule.Uploads[this._id] != null)
+			if (this._id != null && this._id != "" && UploadModule.colProcessProgress[this._id] != null)
 			{
 				try
 				{
-					((ProcessUpload)UploadModule.Uploads[this._id]).Dispose();
+					((ProcessProgress)UploadModule.colProcessProgress[this._id]).Dispose();
 				}
 				catch(Exception)
 				{
 				}
-				UploadModule.Uploads.Remove(this._id);
+				UploadModule.colProcessProgress.Remove(this._id);
 			}
 		}
 
@@ -128,12 +128,12 @@ namespace GalriTor.PowUpload
 		/// </summary>
 		private static bool _IsUploadInitialized(string id)
 		{
-			if (UploadModule.Uploads == null)
+			if (UploadModule.colProcessProgress == null)
 			{
 				throw new PowUploadException(@"PowUpload module not found! You may be forgot to add the <httpModules> section in the Web.config file.", true);
 			}
 
-			if (UploadModule.Uploads[id] != null)
+			if (UploadModule.colProcessProgress[id] != null)
 			{
 				return true;
 			}

@@ -567,13 +567,14 @@ namespace GalriTor.PowUpload
          private HttpWorkerRequest GetWorkerRequest(HttpApplication appl)
          {
              // HttpContext does not expose its worker request publicly, so it is read through
-             // reflection by property name; if the property is missing, GetProperty returns null
-             // and the call throws.
+             // reflection by name: a property in .NET, a field in Mono's System.Web.
              BindingFlags flags = BindingFlags.Instance | //Specifies that instance members are to be included in the search.
                  BindingFlags.NonPublic | //Specifies that non-public members are to be included in the search.
                  BindingFlags.Public;//Specifies that public members are to be included in the search. 
              Type t = appl.Context.GetType();
              PropertyInfo hw = t.GetProperty("WorkerRequest", flags);
+             if (hw == null)
+                 return (HttpWorkerRequest)t.GetField("WorkerRequest", flags).GetValue(appl.Context);
              return (HttpWorkerRequest)hw.GetValue(appl.Context, null);
          }
 
