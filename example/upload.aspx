@@ -4,13 +4,16 @@
 	// Lists and saves the files of one upload: the UploadID from the query, or the id the module built for this request.
 	protected void Page_Load(object sender, EventArgs e)
 	{
-		string id = Request.QueryString["UploadID"];
+		string id = Request.QueryString[(string)Settings.CommonSettings[Settings.SettingsParams.UploadIDQueryField]];
 		PowUpload upload = id == null ? new PowUpload() : new PowUpload(id);
 		Response.Write("<pre>\n");
 		Response.Write("status: " + upload.UploadStatusString + "\n");
 		Response.Write("lastError: " + (upload.LastError == null ? "" : upload.LastError.Message) + "\n");
 		foreach (string key in Request.Form.AllKeys)
 			Response.Write("form " + key + ": " + Server.HtmlEncode(Request.Form[key]) + "\n");
+		// In the body the module hands on, each file part holds a note in place of the file.
+		foreach (string key in Request.Files.AllKeys)
+			Response.Write("posted " + key + ": " + Server.HtmlEncode(new System.IO.StreamReader(Request.Files[key].InputStream).ReadToEnd()) + "\n");
 		if (upload.FormFields != null)
 			foreach (string key in upload.FormFields.AllKeys)
 				Response.Write("field " + key + ": " + Server.HtmlEncode(upload.FormFields[key]) + "\n");
@@ -24,7 +27,7 @@
 				if (file.SafeFileName == "" || !file.IsComplete) continue;
 				Response.Write("file " + file.FieldName + ": " + Server.HtmlEncode(file.SafeFileName) + " length=" + file.ContentLength
 					+ " md5=" + file.GetHashMD5() + " image=" + (file.IsImage ? file.ImageWidth + "x" + file.ImageHeight : "no") + "\n");
-				file.SaveAs(folder + file.SafeFileName, true);
+				if (!file.Rejected) file.SaveAs(folder + file.SafeFileName, true);
 			}
 		}
 		Response.Write("</pre>\n");

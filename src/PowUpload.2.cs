@@ -458,10 +458,15 @@ namespace GalriTor.PowUpload
 				}
 
 				Image img = null;
+				Stream imgStream = null;
 
 				try
 				{
-					img = Image.FromFile(_TempFileName);
+					// Read through a FileStream: the host maps the "\" in the temp path for
+					// managed file access (MONO_IOMAP), but not for a path handed to the native
+					// image loader.
+					imgStream = new FileStream(_TempFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+					img = Image.FromStream(imgStream);
 					_ImgHeight = img.Height;
 					_ImgWidth = img.Width;
 					_IsImage = true;
@@ -477,9 +482,13 @@ namespace GalriTor.PowUpload
 					_ImageWasRead = true;
 					if(img != null)
 					{
-						// Image.FromFile keeps the file open until the image is disposed. Without
-						// this, SaveAs and Dispose could not move or delete the temp file.
+						// The image keeps its stream in use until it is disposed. Without this,
+						// SaveAs and Dispose could not move or delete the temp file.
 						img.Dispose();
+					}
+					if(imgStream != null)
+					{
+						imgStream.Close();
 					}
 				}
 			}

@@ -919,14 +919,16 @@ namespace GalriTor.PowUpload
 			if(_UploadProgress!=null && _UploadProgress._WorkerRequest!=null){
 				//IsClientConnected - true - the upload is complete successfuly
                 
-                if (_UploadProgress._WorkerRequest.IsClientConnected())
+                // A cancelled upload keeps its status; only one still running can complete.
+                if (!IsCancelled() && _UploadProgress._WorkerRequest.IsClientConnected())
 				{
 					_UploadProgress._UploadComplete = true;
                     _UploadProgress._Status = UploadState.Complete;
 				}
 				else{
 					_UploadProgress._UploadComplete = true;
-					_UploadProgress._Status = UploadState.Cancelled;
+					if(_UploadProgress._Status != UploadState.ConnectionClosed)
+						_UploadProgress._Status = UploadState.Cancelled;
 					if(_uploadHandle!=null){
 					    _uploadHandle.CancelRequest(_hInfo);
 				    }
