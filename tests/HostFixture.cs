@@ -43,6 +43,27 @@ namespace GalriTor.PowUpload.Tests
 		{
 			Process.Start("kill", "-TERM " + _host.Id).WaitForExit();
 			_host.WaitForExit(30000);
+			try { Directory.Delete(Site, true); } catch { }
+		}
+
+		/// <summary>What progress.aspx prints for the upload.</summary>
+		public Dictionary<string, string> Progress(string id, string more = "")
+		{
+			return Lines(Get("progress.aspx?UploadID=" + id + more));
+		}
+
+		public string[] TempFiles()
+		{
+			return Directory.GetFiles(Path.Combine(Site, "temp"));
+		}
+
+		/// <summary>Starts a post and waits until the module writes its first file (status "Uploading files", a current file).</summary>
+		public System.Threading.Tasks.Task<HttpResponseMessage> StartPost(string path, string id, params object[] namesAndValues)
+		{
+			System.Threading.Tasks.Task<HttpResponseMessage> post = Client.PostAsync(BaseUrl + path, Form(namesAndValues));
+			for (DateTime end = DateTime.Now.AddSeconds(30); Progress(id)["currentFile"] == ""; Thread.Sleep(100))
+				Assert.True(DateTime.Now < end && !post.IsCompleted, "the upload did not start");
+			return post;
 		}
 
 		public string Get(string path)
