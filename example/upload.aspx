@@ -13,7 +13,10 @@
 			Response.Write("form " + key + ": " + Server.HtmlEncode(Request.Form[key]) + "\n");
 		// In the body the module hands on, each file part holds a note in place of the file.
 		foreach (string key in Request.Files.AllKeys)
-			Response.Write("posted " + key + ": " + Server.HtmlEncode(new System.IO.StreamReader(Request.Files[key].InputStream).ReadToEnd()) + "\n");
+		{
+			string posted = new System.IO.StreamReader(Request.Files[key].InputStream).ReadToEnd();
+			Response.Write("posted " + key + ": " + Server.HtmlEncode(posted.Substring(0, Math.Min(posted.Length, 200))) + "\n");
+		}
 		if (upload.FormFields != null)
 			foreach (string key in upload.FormFields.AllKeys)
 				Response.Write("field " + key + ": " + Server.HtmlEncode(upload.FormFields[key]) + "\n");

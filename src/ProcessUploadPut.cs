@@ -228,7 +228,7 @@ namespace GalriTor.PowUpload
 				_fClass._fs = new System.IO.FileStream(_fClass._TempFileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
 
 				_fClass._w = new System.IO.BinaryWriter(_fClass._fs);
-				if (TempFileName != "" && _range >= 0)
+				if (TempFileName != null && TempFileName != "" && _range >= 0)
 				{
 					_responseCode = 200;
 					_fClass._w.BaseStream.Position = _range;

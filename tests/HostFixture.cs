@@ -46,6 +46,34 @@ namespace GalriTor.PowUpload.Tests
 			try { Directory.Delete(Site, true); } catch { }
 		}
 
+		/// <summary>Runs the action with more attributes on web.config's settings element, as a user would set them.
+		/// The host restarts the application for each change of web.config.</summary>
+		public void WithSettings(string attributes, Action action)
+		{
+			string path = Path.Combine(Site, "www", "web.config"), original = File.ReadAllText(path);
+			try
+			{
+				RestartWith(path, original.Replace("<settings ", "<settings " + attributes + " "));
+				action();
+			}
+			finally
+			{
+				RestartWith(path, original);
+			}
+		}
+
+		void RestartWith(string path, string config)
+		{
+			string domain = Lines(Get("set.aspx"))["domain"];
+			File.WriteAllText(path, config);
+			for (DateTime end = DateTime.Now.AddSeconds(60); ; Thread.Sleep(300))
+			{
+				try { if (Lines(Get("set.aspx"))["domain"] != domain) break; }
+				catch (AggregateException) { } // a request during the restart may fail
+				Assert.True(DateTime.Now < end, "the application did not restart");
+			}
+		}
+
 		/// <summary>What progress.aspx prints for the upload.</summary>
 		public Dictionary<string, string> Progress(string id, string more = "")
 		{
@@ -101,7 +129,7 @@ namespace GalriTor.PowUpload.Tests
 			foreach (string line in page.Split('\n'))
 			{
 				int colon = line.IndexOf(": ");
-				if (colon > 0) lines[line.Substring(0, colon)] = line.Substring(colon + 2).Trim();
+				if (colon > 0) lines[line.Substring(0, colon).Trim()] = line.Substring(colon + 2).Trim();
 			}
 			return lines;
 		}
