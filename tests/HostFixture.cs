@@ -105,6 +105,12 @@ namespace GalriTor.PowUpload.Tests
 			return Client.PostAsync(BaseUrl + path, Form(namesAndValues)).Result;
 		}
 
+		/// <summary>Posts a multipart form and gives the "key: value" lines of the answer.</summary>
+		public Dictionary<string, string> PostLines(string path, params object[] namesAndValues)
+		{
+			return Lines(Post(path, namesAndValues));
+		}
+
 		public static MultipartFormDataContent Form(params object[] namesAndValues)
 		{
 			// The boundary goes unquoted in Content-Type, as browsers send it.
@@ -132,6 +138,11 @@ namespace GalriTor.PowUpload.Tests
 				if (colon > 0) lines[line.Substring(0, colon).Trim()] = line.Substring(colon + 2).Trim();
 			}
 			return lines;
+		}
+
+		public static Dictionary<string, string> Lines(HttpResponseMessage response)
+		{
+			return Lines(response.Content.ReadAsStringAsync().Result);
 		}
 
 		public static byte[] Bytes(int length, int seed)

@@ -17,11 +17,6 @@ namespace GalriTor.PowUpload.Tests
 		readonly HostFixture _host;
 		public HostPostTests(HostFixture host) { _host = host; }
 
-		Dictionary<string, string> Post(string path, params object[] namesAndValues)
-		{
-			return HostFixture.Lines(_host.Post(path, namesAndValues).Content.ReadAsStringAsync().Result);
-		}
-
 		[Fact]
 		public void ProgressGrowsWhileUploadingAndEndsCompleted()
 		{
@@ -83,14 +78,14 @@ namespace GalriTor.PowUpload.Tests
 		{
 			byte[] file = HostFixture.Bytes(3000, 6);
 			_host.Get("set.aspx?UploadID=min1&minRequestLengthProcess=100000");
-			Dictionary<string, string> below = Post("upload.aspx?UploadID=min1", "title", "small", "file1|a.bin", file);
+			Dictionary<string, string> below = _host.PostLines("upload.aspx?UploadID=min1", "title", "small", "file1|a.bin", file);
 			Assert.Equal("Upload rejected", below["status"]);
 			Assert.Equal("small", below["form title"]);
 			Assert.False(below.ContainsKey("field title"));
 
 			string[] before = _host.TempFiles();
 			_host.Get("set.aspx?UploadID=max1&maxRequestLength=1000");
-			Dictionary<string, string> over = Post("upload.aspx?UploadID=max1", "title", "big", "file1|a.bin", file);
+			Dictionary<string, string> over = _host.PostLines("upload.aspx?UploadID=max1", "title", "big", "file1|a.bin", file);
 			Assert.Equal("Maximum request length exceeded.", over["lastError"]);
 			Assert.Equal("The original file was not saved.", over["posted file1"]);
 			Assert.Equal("big", over["form title"]);
@@ -102,11 +97,11 @@ namespace GalriTor.PowUpload.Tests
 			Assert.Equal("Connection closed", _host.Progress("close1")["status"]);
 
 			byte[] overRuntime = HostFixture.Bytes(4300 * 1024, 7);
-			Assert.Equal("", Post("upload.aspx?UploadID=runtime1", "file1|r.bin", overRuntime)["lastError"]);
+			Assert.Equal("", _host.PostLines("upload.aspx?UploadID=runtime1", "file1|r.bin", overRuntime)["lastError"]);
 			_host.Get("set.aspx?common=1&ignoreHttpRuntimeMaxRequestLength=false");
 			try
 			{
-				Assert.Equal("Maximum request length exceeded.", Post("upload.aspx?UploadID=runtime2", "file1|r.bin", overRuntime)["lastError"]);
+				Assert.Equal("Maximum request length exceeded.", _host.PostLines("upload.aspx?UploadID=runtime2", "file1|r.bin", overRuntime)["lastError"]);
 			}
 			finally
 			{
@@ -128,7 +123,7 @@ namespace GalriTor.PowUpload.Tests
 			{
 				string id = "pages" + i;
 				_host.Get("set.aspx?UploadID=" + id + "&processPages=" + Uri.EscapeDataString(cases[i][0]) + "&ignorePages=" + Uri.EscapeDataString(cases[i][1]));
-				Dictionary<string, string> page = Post("upload.aspx?UploadID=" + id, "title", "t" + i, "file1|a.bin", HostFixture.Bytes(100, i));
+				Dictionary<string, string> page = _host.PostLines("upload.aspx?UploadID=" + id, "title", "t" + i, "file1|a.bin", HostFixture.Bytes(100, i));
 				Assert.Equal(cases[i][2], page["status"]);
 				Assert.Equal("t" + i, page["form title"]);
 			}
@@ -140,17 +135,17 @@ namespace GalriTor.PowUpload.Tests
 			_host.Get("set.aspx?common=1&uploadIDQueryField=uid");
 			try
 			{
-				Post("upload.aspx?uid=named1", "file1|a.bin", HostFixture.Bytes(100, 8));
+				_host.PostLines("upload.aspx?uid=named1", "file1|a.bin", HostFixture.Bytes(100, 8));
 				Assert.Equal("Upload completed", _host.Progress("named1")["status"]);
 			}
 			finally
 			{
 				_host.Get("set.aspx?common=1&uploadIDQueryField=UploadID");
 			}
-			Dictionary<string, string> page = Post("upload.aspx", "file1|a.bin", HostFixture.Bytes(100, 9));
+			Dictionary<string, string> page = _host.PostLines("upload.aspx", "file1|a.bin", HostFixture.Bytes(100, 9));
 			Assert.Equal("Upload completed", page["status"]);
 			Assert.StartsWith("a.bin length=100 ", page["file file1"]);
-			Assert.Equal("1 a.bin", Post("uploadclass.aspx", "file1|a.bin", HostFixture.Bytes(100, 9))["files"]);
+			Assert.Equal("1 a.bin", _host.PostLines("uploadclass.aspx", "file1|a.bin", HostFixture.Bytes(100, 9))["files"]);
 		}
 
 		[Fact]
@@ -162,7 +157,7 @@ namespace GalriTor.PowUpload.Tests
 			byte[] image = png.ToArray(), data = HostFixture.Bytes(5000, 10);
 			string[] before = _host.TempFiles();
 
-			Dictionary<string, string> page = Post("file.aspx?UploadID=file1", "file1|C:\\pictures\\dot.png", image);
+			Dictionary<string, string> page = _host.PostLines("file.aspx?UploadID=file1", "file1|C:\\pictures\\dot.png", image);
 			Assert.Equal("dot.png", page["safe"]);
 			Assert.Equal(".png", page["extension"]);
 			Assert.Equal("True 3x2", page["image"]);
@@ -173,7 +168,7 @@ namespace GalriTor.PowUpload.Tests
 			Assert.Equal("False", page["tempAfterSave"]);
 			Assert.True(File.Exists(Path.Combine(_host.Site, "www", "saved", "dot.png")));
 
-			Assert.Equal("False 0x0", Post("file.aspx?UploadID=file2", "file1|data", data)["image"]);
+			Assert.Equal("False 0x0", _host.PostLines("file.aspx?UploadID=file2", "file1|data", data)["image"]);
 			Assert.Equal(before, _host.TempFiles());
 		}
 
@@ -184,7 +179,7 @@ namespace GalriTor.PowUpload.Tests
 			Assert.Equal("False", unknown["initialized"]);
 			Assert.Equal("An upload process with the ID class1 has not been initialized.", unknown["error"]);
 
-			Dictionary<string, string> posted = Post("uploadclass.aspx?UploadID=class1", "file1|a.bin", HostFixture.Bytes(100, 11));
+			Dictionary<string, string> posted = _host.PostLines("uploadclass.aspx?UploadID=class1", "file1|a.bin", HostFixture.Bytes(100, 11));
 			Assert.Equal("True", posted["initialized"]);
 			Assert.Equal("1 a.bin", posted["files"]);
 			Assert.Equal("", posted["lastError"]);

@@ -28,18 +28,13 @@ namespace GalriTor.PowUpload.Tests
 			return _host.Client.SendAsync(request).Result;
 		}
 
-		static Dictionary<string, string> Lines(HttpResponseMessage response)
-		{
-			return HostFixture.Lines(response.Content.ReadAsStringAsync().Result);
-		}
-
 		[Fact]
 		public void PutStoresTheBodyAsANewFile()
 		{
 			byte[] body = HostFixture.Bytes(3000, 20);
 			HttpResponseMessage response = Send(HttpMethod.Put, "upload.aspx/some/path/name.ext?UploadID=put1", body);
 			Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-			Dictionary<string, string> page = Lines(response);
+			Dictionary<string, string> page = HostFixture.Lines(response);
 			Assert.Equal("Upload completed", page["status"]);
 			Assert.Equal("name.ext length=3000 md5=" + HostFixture.Md5(body) + " image=no", page["file"]);
 		}
@@ -52,7 +47,7 @@ namespace GalriTor.PowUpload.Tests
 			try
 			{
 				HttpResponseMessage first = Send(HttpMethod.Put, "upload.aspx/dir/resume.bin?UploadID=resume1", whole.Take(1000).ToArray(), "bytes 0-999/3000", "X-User", "alice");
-				Assert.Equal("Upload completed", Lines(first)["status"]);
+				Assert.Equal("Upload completed", HostFixture.Lines(first)["status"]);
 
 				HttpResponseMessage head = Send(HttpMethod.Head, "upload.aspx/dir/resume.bin?UploadID=head1", null, null, "X-User", "alice");
 				Assert.Equal(HttpStatusCode.OK, head.StatusCode);
@@ -63,7 +58,7 @@ namespace GalriTor.PowUpload.Tests
 
 				HttpResponseMessage second = Send(HttpMethod.Put, "upload.aspx/dir/resume.bin?UploadID=resume2", whole.Skip(1000).ToArray(), "bytes 1000-2999/3000", "X-User", "alice");
 				Assert.Equal(HttpStatusCode.OK, second.StatusCode);
-				Assert.Contains("md5=" + HostFixture.Md5(whole) + " ", Lines(second)["file"]);
+				Assert.Contains("md5=" + HostFixture.Md5(whole) + " ", HostFixture.Lines(second)["file"]);
 			}
 			finally
 			{
@@ -82,7 +77,7 @@ namespace GalriTor.PowUpload.Tests
 			_host.Get("set.aspx?UploadID=range2&throwErrorsImmediately=false");
 			HttpResponseMessage answered = Send(HttpMethod.Put, "upload.aspx/dir/bad.bin?UploadID=range2", new byte[1000], wrong);
 			Assert.Equal((HttpStatusCode)416, answered.StatusCode);
-			Assert.EndsWith("Request have wrong Content-range header.", Lines(answered)["lastError"]);
+			Assert.EndsWith("Request have wrong Content-range header.", HostFixture.Lines(answered)["lastError"]);
 		}
 
 		[Fact]
@@ -90,7 +85,7 @@ namespace GalriTor.PowUpload.Tests
 		{
 			_host.Get("set.aspx?UploadID=named2&PUTHeaderAbsoluteFilePath=X-File-Path");
 			HttpResponseMessage response = Send(HttpMethod.Put, "upload.aspx/ignored.bin?UploadID=named2", new byte[10], null, "X-File-Path", "/abs/from%20header.txt");
-			Assert.StartsWith("from header.txt length=10 ", Lines(response)["file"]);
+			Assert.StartsWith("from header.txt length=10 ", HostFixture.Lines(response)["file"]);
 		}
 
 		[Fact]
@@ -105,13 +100,13 @@ namespace GalriTor.PowUpload.Tests
 			Assert.Equal("Start;Field title=x;File a.bin;EndFile a.bin 3000;EndParse;", log("handler1"));
 
 			_host.Get("handler.aspx?UploadID=handler2&start=False");
-			Dictionary<string, string> refused = HostFixture.Lines(_host.Post("upload.aspx?UploadID=handler2", "title", "x", "file1|a.bin", file).Content.ReadAsStringAsync().Result);
+			Dictionary<string, string> refused = _host.PostLines("upload.aspx?UploadID=handler2", "title", "x", "file1|a.bin", file);
 			Assert.Equal("Upload rejected", refused["status"]);
 			Assert.False(refused.ContainsKey("field title"));
 			Assert.Equal("Start;EndParse;", log("handler2"));
 
 			_host.Get("handler.aspx?UploadID=handler3&file=False");
-			Dictionary<string, string> rejected = HostFixture.Lines(_host.Post("upload.aspx?UploadID=handler3", "file1|a.bin", file).Content.ReadAsStringAsync().Result);
+			Dictionary<string, string> rejected = _host.PostLines("upload.aspx?UploadID=handler3", "file1|a.bin", file);
 			Assert.Equal("The original file was not saved.", rejected["posted file1"]);
 			Assert.Equal("Start;File a.bin;EndFile a.bin 3000;EndParse;", log("handler3"));
 			Assert.Equal(before, _host.TempFiles());
@@ -139,7 +134,7 @@ namespace GalriTor.PowUpload.Tests
 			Assert.Contains(EventLog(), entry => entry.Contains("EntryType: 1") && entry.Contains("/proc/none/error1"));
 
 			_host.Get("set.aspx?UploadID=error2&tempPath=/proc/none/error2&throwErrorsImmediately=false");
-			Dictionary<string, string> page = HostFixture.Lines(_host.Post("upload.aspx?UploadID=error2", "file1|a.bin", new byte[100]).Content.ReadAsStringAsync().Result);
+			Dictionary<string, string> page = _host.PostLines("upload.aspx?UploadID=error2", "file1|a.bin", new byte[100]);
 			Assert.Equal("An error was occured", page["status"]);
 			Assert.Equal("ProcessUpload exception catch: The folder /proc/none/error2\\ does not exist and cannot be created!", page["lastError"]);
 			Assert.DoesNotContain(EventLog(), entry => entry.Contains("/proc/none/error2"));

@@ -14,8 +14,7 @@ namespace GalriTor.PowUpload.Tests
 		public void PostedFilesAndFieldReachTheUploadPage()
 		{
 			byte[] one = HostFixture.Bytes(3000, 1), two = HostFixture.Bytes(70000, 2);
-			string page = _host.Post("upload.aspx?UploadID=post1", "title", "hello", "file1|one.bin", one, "file2|two.bin", two).Content.ReadAsStringAsync().Result;
-			Dictionary<string, string> lines = HostFixture.Lines(page);
+			Dictionary<string, string> lines = _host.PostLines("upload.aspx?UploadID=post1", "title", "hello", "file1|one.bin", one, "file2|two.bin", two);
 			Assert.Equal("Upload completed", lines["status"]);
 			Assert.Equal("hello", lines["form title"]);
 			Assert.Equal("one.bin length=3000 md5=" + HostFixture.Md5(one) + " image=no", lines["file file1"]);
