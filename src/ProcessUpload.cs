@@ -919,11 +919,12 @@ namespace GalriTor.PowUpload
 			if(_UploadProgress!=null && _UploadProgress._WorkerRequest!=null){
 				//IsClientConnected - true - the upload is complete successfuly
                 
-                // A cancelled upload keeps its status; only one still running can complete.
+                // A cancelled or rejected upload keeps its status; only one still running can complete.
                 if (!IsCancelled() && _UploadProgress._WorkerRequest.IsClientConnected())
 				{
 					_UploadProgress._UploadComplete = true;
-                    _UploadProgress._Status = UploadState.Complete;
+                    if (_UploadProgress._Status != UploadState.Rejected)
+                        _UploadProgress._Status = UploadState.Complete;
 				}
 				else{
 					_UploadProgress._UploadComplete = true;

@@ -248,7 +248,6 @@ namespace GalriTor.PowUpload
 
 		private void EndFileFound()
 		{
-			_fClass._ContentLength = _ContentLength;
 			CloseCurrentFileStream();
 
 			if (_WriteFiles && _WriteCurrentFile)

@@ -86,6 +86,7 @@ namespace GalriTor.PowUpload.Tests
 			string[] before = _host.TempFiles();
 			_host.Get("set.aspx?UploadID=max1&maxRequestLength=1000");
 			Dictionary<string, string> over = _host.PostLines("upload.aspx?UploadID=max1", "title", "big", "file1|a.bin", file);
+			Assert.Equal("Upload rejected", over["status"]);
 			Assert.Equal("Maximum request length exceeded.", over["lastError"]);
 			Assert.Equal("The original file was not saved.", over["posted file1"]);
 			Assert.Equal("big", over["form title"]);

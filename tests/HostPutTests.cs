@@ -58,7 +58,7 @@ namespace GalriTor.PowUpload.Tests
 
 				HttpResponseMessage second = Send(HttpMethod.Put, "upload.aspx/dir/resume.bin?UploadID=resume2", whole.Skip(1000).ToArray(), "bytes 1000-2999/3000", "X-User", "alice");
 				Assert.Equal(HttpStatusCode.OK, second.StatusCode);
-				Assert.Contains("md5=" + HostFixture.Md5(whole) + " ", HostFixture.Lines(second)["file"]);
+				Assert.Contains(" length=3000 md5=" + HostFixture.Md5(whole) + " ", HostFixture.Lines(second)["file"]);
 			}
 			finally
 			{
