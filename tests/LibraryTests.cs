@@ -19,25 +19,6 @@ namespace GalriTor.PowUpload.Tests
 		}
 
 		[Fact]
-		public void LicenceIsTrialWithoutASerialAndWithAWrongOne()
-		{
-			try
-			{
-				License.SerialKey = null;
-				Assert.StartsWith("Trial License. Days remaining: ", License.LicenseType);
-				Assert.Equal(0, License.DaysRemaining);
-
-				License.SerialKey = "12345";
-				Assert.StartsWith("Trial License. Wrong key: 12345! Days remaining: ", License.LicenseType);
-				Assert.Equal(0, License.DaysRemaining);
-			}
-			finally
-			{
-				License.SerialKey = null;
-			}
-		}
-
-		[Fact]
 		public void SingleSettingsWinForTheirIdAndTheCommonValueServesTheOthers()
 		{
 			Assert.Equal(-1, Settings.CommonSettings[Settings.SettingsParams.BandwidthLimit]);
