@@ -124,9 +124,9 @@ namespace GalriTor.PowUpload
 				_ticksFromLastTime += deltaTicks;
 
 				// average speed in bytes per millisecond
-				double averageBytesPerTick = _bytesReadFromLastTime * 10000 / _ticksFromLastTime;
+				double averageBytesPerTick = _bytesReadFromLastTime * 10000.0 / _ticksFromLastTime;
 				// expected bytes per millisecond
-				double expectedBytesPerTick = _speedlimit / 1000;
+				double expectedBytesPerTick = _speedlimit / 1000.0;
 	
 				if (averageBytesPerTick > expectedBytesPerTick)
 				{

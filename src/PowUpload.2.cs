@@ -347,6 +347,7 @@ namespace GalriTor.PowUpload
 				if(_InputStream != null)
 				{
 					_InputStream.Close();
+					_InputStream = null;
 				}
 			}
 
@@ -413,6 +414,9 @@ namespace GalriTor.PowUpload
 				{
 					throw new IOException("The client file path is empty (the file was not selected in the form). You cannot run this method.");
 				}
+
+				// an open input stream would hold the temp file
+				CloseInputStream();
 
 				// if overwrite - delete file
 				if(overwrite == true)

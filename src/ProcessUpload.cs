@@ -223,7 +223,7 @@ namespace GalriTor.PowUpload
 
 				if(count == lenb){
 					//search for close boundary
-					if(endpos!=-1 && i+lenbaj+4 <= endpos || endpos==-1 && i+lenbaj+4 < targetarr.Length){
+					if(endpos!=-1 && i+lenbaj+4 < endpos || endpos==-1 && i+lenbaj+4 < targetarr.Length){
 						if (targetarr[i+lenbaj+1] == _CloseBoundary[(lenbaj+1)] &&
 							targetarr[i+lenbaj+2] == _CloseBoundary[(lenbaj+2)] &&
 							targetarr[i+lenbaj+3] == _CloseBoundary[(lenbaj+3)] &&
@@ -579,7 +579,8 @@ namespace GalriTor.PowUpload
 					if(!_WriteFiles || !_WriteCurrentFile){
 						sFile = string.Format("The original file was not saved.", "Maximum request length exceeded.");
 					}
-					AddToFormBody( StrToByteArray(sFile), 0, sFile.Length);
+					byte[] fileNote = StrToByteArray(sFile);
+					AddToFormBody( fileNote, 0, fileNote.Length);
 				}
 			}
 			else{
@@ -919,11 +920,11 @@ namespace GalriTor.PowUpload
 			if(_UploadProgress!=null && _UploadProgress._WorkerRequest!=null){
 				//IsClientConnected - true - the upload is complete successfuly
                 
-                // A cancelled or rejected upload keeps its status; only one still running can complete.
+                // A cancelled, rejected or failed upload keeps its status; only one still running can complete.
                 if (!IsCancelled() && _UploadProgress._WorkerRequest.IsClientConnected())
 				{
 					_UploadProgress._UploadComplete = true;
-                    if (_UploadProgress._Status != UploadState.Rejected)
+                    if (_UploadProgress._Status != UploadState.Rejected && _UploadProgress._Status != UploadState.Error)
                         _UploadProgress._Status = UploadState.Complete;
 				}
 				else{

@@ -265,6 +265,7 @@ namespace GalriTor.PowUpload
 					_us._StartTime = _StartTime;
 					_us._EndTime = DateTime.Now;
 					_us._UserId = _userId;
+					_us._UploadModuleID = _UploadProgress._UploadModuleID;
 				}
 			}
 
@@ -353,7 +354,7 @@ namespace GalriTor.PowUpload
 				sRange = _app.Context.Request.Headers[HttpWorkerRequest.GetKnownRequestHeaderName(HttpWorkerRequest.HeaderContentRange)];
 				try
 				{
-					_range = System.Convert.ToInt32(sRange.Substring(6, sRange.IndexOf("-") - 6));
+					_range = System.Convert.ToInt64(sRange.Substring(6, sRange.IndexOf("-") - 6));
 				}
 				catch
 				{
@@ -371,7 +372,7 @@ namespace GalriTor.PowUpload
 
 				try
 				{
-					iLastByte = System.Convert.ToInt32(sRange.Substring(sRange.IndexOf("-") + 1, sRange.IndexOf("/") - sRange.IndexOf("-") - 1));
+					iLastByte = System.Convert.ToInt64(sRange.Substring(sRange.IndexOf("-") + 1, sRange.IndexOf("/") - sRange.IndexOf("-") - 1));
 				}
 				catch
 				{
@@ -421,7 +422,7 @@ namespace GalriTor.PowUpload
 			
 			// Prepare Data for Process Write and Shunk Write
 			_counter += _data.Length;
-			_ReadSinseLastTime = (int)_counter;
+			_ReadSinseLastTime = _read;
 
 			SetProgressState();
 
@@ -559,7 +560,7 @@ namespace GalriTor.PowUpload
 				{
 					message = string.Format("The original file was not saved.", "");
 				}
-				Common.SetFormBodyAtWorkerRequest(_UploadProgress._WorkerRequest, _encoding.GetBytes(message), _app);
+				Common.SetFormBodyAtWorkerRequest(_UploadProgress._WorkerRequest, (_encoding ?? Encoding.UTF8).GetBytes(message), _app); // no encoding yet if setup failed
 			}
 
 			if (_UploadProgress != null && _UploadProgress._WorkerRequest != null)
@@ -567,7 +568,8 @@ namespace GalriTor.PowUpload
 				_UploadProgress._UploadComplete = true;
 				if (_UploadProgress._WorkerRequest.IsClientConnected())
 				{
-					_UploadProgress._Status = UploadState.Complete; // set status - okay
+					if (_UploadProgress._Status != UploadState.Error) // a parse error keeps its status
+						_UploadProgress._Status = UploadState.Complete; // set status - okay
 				}
 				else
 				{

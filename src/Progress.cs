@@ -34,6 +34,8 @@ namespace GalriTor.PowUpload
 					throw new ArgumentException("The value cannot be empty");
 				}
 				this._id = value;
+				// Drop the record cached for the old id, so the lookup runs for the new one.
+				this._uploadProgress = null;
 				this.RefreshProcess();
 			}
 		}

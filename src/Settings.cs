@@ -65,7 +65,7 @@ namespace GalriTor.PowUpload
 
 	public class SingleRequestSettings
 	{
-		internal static System.Collections.SortedList _personalSettings = new System.Collections.SortedList();
+		internal static System.Collections.SortedList _personalSettings = System.Collections.SortedList.Synchronized(new System.Collections.SortedList());
 
 		internal SingleRequestSettings()
 		{
@@ -86,11 +86,15 @@ namespace GalriTor.PowUpload
 			{
 				if (UploadID != null)
 				{
-					if (_personalSettings[UploadID] == null)
+					// Requests run at once: the check and the add are one step.
+					lock (_personalSettings.SyncRoot)
 					{
-						_personalSettings.Add(UploadID, new SettingsCollection(false));
+						if (_personalSettings[UploadID] == null)
+						{
+							_personalSettings.Add(UploadID, new SettingsCollection(false));
+						}
+						return (SettingsCollection)_personalSettings[UploadID];
 					}
-					return (SettingsCollection)_personalSettings[UploadID];
 				}
 				else
 				{
@@ -103,15 +107,18 @@ namespace GalriTor.PowUpload
 				{
 					if (_personalSettings == null)
 					{
-						_personalSettings = new System.Collections.SortedList();
+						_personalSettings = System.Collections.SortedList.Synchronized(new System.Collections.SortedList());
 					}
-					if (_personalSettings[UploadID] == null)
+					lock (_personalSettings.SyncRoot)
 					{
-						_personalSettings.Add(UploadID, value);
-					}
-					else
-					{
-						_personalSettings[UploadID] = value;
+						if (_personalSettings[UploadID] == null)
+						{
+							_personalSettings.Add(UploadID, value);
+						}
+						else
+						{
+							_personalSettings[UploadID] = value;
+						}
 					}
 				}
 			}

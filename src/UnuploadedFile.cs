@@ -23,6 +23,7 @@ namespace GalriTor.PowUpload
 		internal long _Length;
 		internal DateTime _StartTime;
 		internal DateTime _EndTime;
+		internal int _UploadModuleID;//the module that stored it; only that module's finalizer deletes it
 
 		internal UnuploadedFile(string id)
 		{

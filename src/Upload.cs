@@ -39,6 +39,8 @@ namespace GalriTor.PowUpload
 		private string _id = null;
 		private UploadedFileCollection _Files = null;
 		private System.Exception _lastError = null;
+		// Only the instance made for the page's own request releases the upload when collected.
+		private bool _ownUpload = false;
 
 		/// <summary>
 		/// Default constructor. Id will be defined automaticaly.
@@ -48,6 +50,7 @@ namespace GalriTor.PowUpload
 			// Must match the id IsUploadInitialized() builds for the same request: the context
 			// hash code followed by its timestamp ticks.
 			this._id = System.Web.HttpContext.Current.GetHashCode().ToString() + System.Web.HttpContext.Current.Timestamp.Ticks.ToString();
+			_ownUpload = true;
 			InitUpload();
 		}
 
@@ -120,7 +123,10 @@ namespace GalriTor.PowUpload
 		//Destructor
 		~Upload()
 		{
-			Dispose();
+			// An instance made by id may only be looking at an upload that is still running, so
+			// it leaves the shared record alone.
+			if (_ownUpload)
+				Dispose();
 		}
 
 		/// <summary>

@@ -68,6 +68,7 @@ namespace GalriTor.PowUpload
          private static DateTime LastTimeOfClassesClear;
          private static bool WriteDebug;
          private int UploadModuleID;//helps to identify who added dynamic variables colProcessProgress and debugTrace in Application object
+         private static int LastUploadModuleID = 0;
 
 
          /// <summary>
@@ -76,14 +77,14 @@ namespace GalriTor.PowUpload
          private UploadModule()
          {
              
-             // Random ids can repeat; the finalizer disposes every progress record carrying this
-             // id, so two module instances with the same id would dispose each other's records.
+             // Each instance takes the next number, so no two share an id; the finalizer disposes
+             // only the progress records and unuploaded files carrying this id.
              UploadModuleID = -1;
-             UploadModuleID = new Random().Next(int.MaxValue);
+             UploadModuleID = System.Threading.Interlocked.Increment(ref LastUploadModuleID);
              TestFrameworkVersion();
             if (colProcessProgress == null)
             {
-                colProcessProgress = new SortedList();
+                colProcessProgress = SortedList.Synchronized(new SortedList());
             }
             // WriteDebug is static and is reassigned by every module instance; DebugTrace is
             // created only while it is true, so AddDebugInfo relies on this order.
@@ -91,13 +92,13 @@ namespace GalriTor.PowUpload
             if (WriteDebug)
             {
                 if (DebugTrace == null)
-                    DebugTrace = new SortedList();
+                    DebugTrace = SortedList.Synchronized(new SortedList());
             }
             // Logged before UnuploadedFiles is created; AddDebugInfo only needs DebugTrace.
             AddDebugInfo("UploadModule.Constructor() end. UploadModuleID=" + UploadModuleID.ToString());
             if (UnuploadedFiles == null)
             {
-                UnuploadedFiles = new SortedList();
+                UnuploadedFiles = SortedList.Synchronized(new SortedList());
             }
          }
 
@@ -514,9 +515,8 @@ namespace GalriTor.PowUpload
          {
              if (colProcessProgress[id] != null)
              {
-                 // The error is only stored when _lastError is already non-null, so a first error
-                 // is never recorded here.
-                 if (((ProcessProgress)colProcessProgress[id])._lastError != null)
+                 // Only the first error is stored; one already recorded by the parser is kept.
+                 if (((ProcessProgress)colProcessProgress[id])._lastError == null)
                  {
                      ((ProcessProgress)colProcessProgress[id])._lastError = ExToShow;
                  }
@@ -972,9 +972,10 @@ namespace GalriTor.PowUpload
                      }
                  }
              }
-            // Only the last path segment, including its leading slash, is matched. Example:
-            // "/app/up.aspx?x=1" becomes "/up.aspx?x=1".
-            int i = url.LastIndexOf("/");
+            // Only the last path segment, including its leading slash, is matched; a slash in the
+            // query is not a segment. Example: "/app/up.aspx?x=1/2" becomes "/up.aspx?x=1/2".
+            int q = url.IndexOf("?");
+            int i = q == -1 ? url.LastIndexOf("/") : url.LastIndexOf("/", q);
             if (i != -1)
             {
                 url = url.Substring(i, url.Length - i);
@@ -1059,7 +1060,7 @@ namespace GalriTor.PowUpload
                     for (int i = UnuploadedFiles.Count - 1; i >= 0; i--)
                     {
                         UnuploadedFile current = UnuploadedFiles.GetByIndex(i) as UnuploadedFile;
-                        if (current != null)
+                        if (current != null && current._UploadModuleID == this.UploadModuleID)
                             current.Dispose(true);
                     }
                 }

@@ -96,6 +96,7 @@ namespace GalriTor.PowUpload.Tests
 			_host.Get("set.aspx?UploadID=close1&maxRequestLengthToCloseConnection=1000");
 			try { _host.Post("upload.aspx?UploadID=close1", "file1|a.bin", file); } catch (AggregateException) { }
 			Assert.Equal("Connection closed", _host.Progress("close1")["status"]);
+			Assert.Equal("UploadModule exception catch: Maximum request length exceeded.", HostFixture.Lines(_host.Get("uploadclass.aspx?UploadID=close1"))["lastError"]);
 
 			byte[] overRuntime = HostFixture.Bytes(4300 * 1024, 7);
 			Assert.Equal("", _host.PostLines("upload.aspx?UploadID=runtime1", "file1|r.bin", overRuntime)["lastError"]);
@@ -187,6 +188,15 @@ namespace GalriTor.PowUpload.Tests
 
 			Assert.Equal("False", HostFixture.Lines(_host.Get("uploadclass.aspx?UploadID=class1&dispose=1"))["afterDispose"]);
 			Assert.Equal("False", HostFixture.Lines(_host.Get("uploadclass.aspx?UploadID=class1"))["initialized"]);
+
+			// An Upload that a page made by id to look at a running upload is collected; the upload goes on.
+			_host.Get("set.aspx?UploadID=class2&bandwidthLimit=100000");
+			Task<HttpResponseMessage> post = _host.StartPost("upload.aspx?UploadID=class2", "class2", "file1|a.bin", HostFixture.Bytes(300000, 12));
+			Assert.Equal("True", HostFixture.Lines(_host.Get("uploadclass.aspx?UploadID=class2"))["initialized"]);
+			Assert.Equal("True", HostFixture.Lines(_host.Get("uploadclass.aspx?UploadID=class2&gc=1"))["initialized"]);
+			Dictionary<string, string> done = HostFixture.Lines(post.Result);
+			Assert.Equal("Upload completed", done["status"]);
+			Assert.StartsWith("a.bin length=300000 ", done["file file1"]);
 		}
 	}
 }

@@ -59,6 +59,11 @@ namespace GalriTor.PowUpload.Tests
 				HttpResponseMessage second = Send(HttpMethod.Put, "upload.aspx/dir/resume.bin?UploadID=resume2", whole.Skip(1000).ToArray(), "bytes 1000-2999/3000", "X-User", "alice");
 				Assert.Equal(HttpStatusCode.OK, second.StatusCode);
 				Assert.Contains(" length=3000 md5=" + HostFixture.Md5(whole) + " ", HostFixture.Lines(second)["file"]);
+
+				// A file over 2 GB: the resumed part's range ends past what an int holds.
+				Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Put, "upload.aspx/dir/huge.bin?UploadID=huge1", whole.Take(100).ToArray(), "bytes 0-99/3000000000", "X-User", "alice").StatusCode);
+				Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "upload.aspx/dir/huge.bin?UploadID=huge2", whole.Skip(100).Take(100).ToArray(), "bytes 100-2999999999/3000000000", "X-User", "alice").StatusCode);
+				Assert.Equal(200, Send(HttpMethod.Head, "upload.aspx/dir/huge.bin?UploadID=huge3", null, null, "X-User", "alice").Content.Headers.ContentLength);
 			}
 			finally
 			{
@@ -116,6 +121,14 @@ namespace GalriTor.PowUpload.Tests
 			_host.Post("upload.aspx?UploadID=handler4", "file1|a.bin", file);
 			Assert.StartsWith("Start;Error The folder /proc/none/handler4", log("handler4"));
 
+			// A handler that keeps the parse error: the upload, POST or PUT, still ends in error.
+			_host.Get("handler.aspx?UploadID=handler6&rethrow=False");
+			_host.Get("set.aspx?UploadID=handler6&tempPath=/proc/none/handler6");
+			Assert.Equal("An error was occured", _host.PostLines("upload.aspx?UploadID=handler6", "file1|a.bin", file)["status"]);
+			_host.Get("handler.aspx?UploadID=handler7&rethrow=False");
+			_host.Get("set.aspx?UploadID=handler7&tempPath=/proc/none/handler7");
+			Assert.Equal("An error was occured", HostFixture.Lines(Send(HttpMethod.Put, "upload.aspx/dir/h.bin?UploadID=handler7", file))["status"]);
+
 			_host.Get("handler.aspx?UploadID=handler5");
 			_host.Get("set.aspx?UploadID=handler5&bandwidthLimit=50000");
 			Task<HttpResponseMessage> post = _host.StartPost("upload.aspx?UploadID=handler5", "handler5", "file1|c.bin", HostFixture.Bytes(300000, 23));
@@ -136,7 +149,7 @@ namespace GalriTor.PowUpload.Tests
 			_host.Get("set.aspx?UploadID=error2&tempPath=/proc/none/error2&throwErrorsImmediately=false");
 			Dictionary<string, string> page = _host.PostLines("upload.aspx?UploadID=error2", "file1|a.bin", new byte[100]);
 			Assert.Equal("An error was occured", page["status"]);
-			Assert.Equal("ProcessUpload exception catch: The folder /proc/none/error2\\ does not exist and cannot be created!", page["lastError"]);
+			Assert.Equal("The folder /proc/none/error2\\ does not exist and cannot be created!", page["lastError"]);
 			Assert.DoesNotContain(EventLog(), entry => entry.Contains("/proc/none/error2"));
 
 			_host.WithSettings("writeDebugLogs=\"true\"", delegate
