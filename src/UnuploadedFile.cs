@@ -84,7 +84,8 @@ namespace GalriTor.PowUpload
 			}
 			try
 			{
-				if (UploadModule.UnuploadedFiles[_id] != null)
+				// Only this very entry: a newer part stored under the same id stays.
+				if (UploadModule.UnuploadedFiles[_id] == this)
 				{
 					UploadModule.UnuploadedFiles[_id] = null;
 					UploadModule.UnuploadedFiles.Remove(_id);

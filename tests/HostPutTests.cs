@@ -60,10 +60,12 @@ namespace GalriTor.PowUpload.Tests
 				Assert.Equal(HttpStatusCode.OK, second.StatusCode);
 				Assert.Contains(" length=3000 md5=" + HostFixture.Md5(whole) + " ", HostFixture.Lines(second)["file"]);
 
-				// A file over 2 GB: the resumed part's range ends past what an int holds.
+				// A file over 2 GB, its parts sent under one UploadID: the second part's range ends past what an int
+				// holds, and the garbage collector then finalizes the record of the first part.
 				Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Put, "upload.aspx/dir/huge.bin?UploadID=huge1", whole.Take(100).ToArray(), "bytes 0-99/3000000000", "X-User", "alice").StatusCode);
-				Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "upload.aspx/dir/huge.bin?UploadID=huge2", whole.Skip(100).Take(100).ToArray(), "bytes 100-2999999999/3000000000", "X-User", "alice").StatusCode);
-				Assert.Equal(200, Send(HttpMethod.Head, "upload.aspx/dir/huge.bin?UploadID=huge3", null, null, "X-User", "alice").Content.Headers.ContentLength);
+				Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "upload.aspx/dir/huge.bin?UploadID=huge1", whole.Skip(100).Take(100).ToArray(), "bytes 100-2999999999/3000000000", "X-User", "alice").StatusCode);
+				_host.Get("uploadclass.aspx?gc=1");
+				Assert.Equal(200, Send(HttpMethod.Head, "upload.aspx/dir/huge.bin?UploadID=huge2", null, null, "X-User", "alice").Content.Headers.ContentLength);
 			}
 			finally
 			{
