@@ -23,7 +23,7 @@ namespace GalriTor.PowUpload
 		internal long _Length;
 		internal DateTime _StartTime;
 		internal DateTime _EndTime;
-		internal int _UploadModuleID;//the module that stored it; only that module's finalizer deletes it
+		internal int _UploadModuleID;//the module that stored it; a module's finalizer deletes only its own
 
 		internal UnuploadedFile(string id)
 		{
